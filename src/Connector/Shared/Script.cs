@@ -1,0 +1,211 @@
+/*
+ * Plays one per-axis command set against the wall clock. _commands keeps the original times, while
+ * _playback holds the times actually used after speed scaling and CmdSpeedUpdate rebasing. Each
+ * axis polls GetNextCommand, which skips every command whose time has passed and returns the next
+ * one due, wrapping when looping. The Peak methods read around the per-axis index that
+ * GetNextCommand advances.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace FunscriptIntegrationService.Connector.Shared
+{
+    public class Script
+    {
+        /// <summary>
+        /// Set when a non-looping axis runs out; Restart refuses once it is set.
+        /// </summary>
+        private bool completed;
+
+        private Dictionary<CommandType, List<Command>> _commands;
+        private Dictionary<CommandType, List<Command>> _playback;
+        private Dictionary<CommandType, int> _commandIndex;
+        private double _playbackSpeed;
+        private DateTime _playbackStartTime;
+        private bool _loop;
+
+        public Script(Dictionary<CommandType, List<Command>> commands, double playbackSpeed)
+        {
+            _playbackStartTime = DateTime.Now;
+            // Both start as shallow copies sharing the caller's lists; the methods below clone any
+            // command before changing it, so those lists stay untouched.
+            _commands = new Dictionary<CommandType, List<Command>>(commands);
+            _playback = new Dictionary<CommandType, List<Command>>(commands);
+            _commandIndex = new Dictionary<CommandType, int>();
+            foreach (var key in commands.Keys)
+            {
+                _commandIndex[key] = 0;
+            }
+            _playbackSpeed = playbackSpeed;
+            ProcessPlaybackCommands();
+        }
+
+        private void ProcessPlaybackCommands()
+        {
+            //If the script is playing at normal speed there is nothing to process.
+            if (_playbackSpeed == 1.0)
+                return;
+
+            foreach (CommandType type in Enum.GetValues(typeof(CommandType)))
+            {
+                if (_commands.ContainsKey(type))
+                {
+                    List<Command> speedCommands = new List<Command>();
+                    foreach (var command in _commands[type])
+                    {
+                        var modCommand = command.Clone();
+                        // Only Millis is scaled, so at speed 2 a command at 3000 moves to 1500;
+                        // DeltaMillis is recomputed in GetNextCommand.
+                        modCommand.Millis = (int)((modCommand.Millis / _playbackSpeed));
+                        speedCommands.Add(modCommand);
+                    }
+
+                    _playback[type] = speedCommands;
+                }
+            }
+        }
+
+        public void CmdSpeedUpdate(double speed)
+        {
+            if (speed == _playbackSpeed)
+            {
+                return;
+            }
+
+
+            // Only commands still ahead are retimed, by the speed ratio from now: going from 1 to
+            // 2 at 1000 ms, a command at 3000 moves to 1000 + 2000 / 2 = 2000. Past commands keep
+            // their times.
+            var millisFromStart = (int)DateTime.Now.Subtract(_playbackStartTime).TotalMilliseconds;
+            var speedUpdate = speed / _playbackSpeed;
+            _playbackSpeed = speed;
+
+            Dictionary<CommandType, List<Command>> newPlayback = new Dictionary<CommandType, List<Command>>();
+
+            foreach (var key in _playback.Keys)
+            {
+                var commands = _playback[key];
+                var newCommands = new List<Command>();
+
+                for (var i = 0; i < commands.Count; i++)
+                {
+                    if (commands[i].Millis <= millisFromStart)
+                    {
+                        newCommands.Add(commands[i]);
+                    }
+                    else
+                    {
+                        var sendCommand = commands[i].Clone();
+                        sendCommand.Millis = millisFromStart + (int)((sendCommand.Millis - millisFromStart) / speedUpdate);
+                        newCommands.Add(sendCommand);
+                    }
+                }
+
+                newPlayback[key] = newCommands;
+            }
+
+            _playback = newPlayback;
+        }
+
+        public bool GetNextCommand(CommandType type, out Command command)
+        {
+            // The type must be a key of the commands given to the constructor, or the lookups
+            // throw.
+            var millisFromStart = (int)DateTime.Now.Subtract(_playbackStartTime).TotalMilliseconds;
+            var index = 0;
+
+            do
+            {
+                index = _commandIndex[type]++;
+
+                if (index >= _playback[type].Count)
+                {
+                    if (_loop)
+                    {
+                        index = _commandIndex[type] = 0;
+                        // The last time is read before ProcessPlaybackCommands rebuilds _playback,
+                        // which rescales the original times unless speed is 1.0; the start moves
+                        // forward by that time so the next pass counts from the end of this one.
+                        var lastIndexLong = _playback[type].Last().Millis;
+                        ProcessPlaybackCommands();
+                        _playbackStartTime = _playbackStartTime.AddMilliseconds(lastIndexLong);
+                    }
+                    else
+                    {
+                        // Completion is reported as true with a null command, so callers must test
+                        // the command rather than the return value.
+                        completed = true;
+                        command = null;
+                        return true;
+                    }
+                }
+
+                command = _playback[type][index].Clone();
+
+            } while (command.Millis <= millisFromStart);
+
+            // DeltaMillis becomes the wait until the command is due: 1200 ms into playback, a
+            // command at 1500 gets 300.
+            command.DeltaMillis = command.Millis - millisFromStart;
+            command.Sent = _playbackStartTime.AddMilliseconds(millisFromStart);
+            return true;
+        }
+
+        public Command PeakNextCommand(CommandType type)
+        {
+            // Expects the index to be inside the list; once an axis has run out, this throws.
+            var index = _commandIndex[type];
+            return _playback[type][index];
+        }
+
+        /// <summary>
+        /// GetNextCommand leaves the index one past the command it returned, so index - 1 is that
+        /// command and index - 2 is the one before it.
+        /// </summary>
+        public Command PeakCurrentCommand(CommandType type)
+        {
+            var index = _commandIndex[type] - 1;
+            if (index < 0) return null;
+            return _playback[type][index];
+        }
+
+        public Command PeakPreviousCommand(CommandType type)
+        {
+            var index = _commandIndex[type] - 2;
+            if (index < 0) return null;
+            return _playback[type][index];
+        }
+
+        public Command PeakLastCommand(CommandType type)
+        {
+            return _playback[type].LastOrDefault();
+        }
+
+        public void SetLooping(bool loop)
+        {
+            _loop = loop;
+        }
+
+        /// <summary>
+        /// Returns false once playback has completed; otherwise it resets the start time and every
+        /// axis index, leaving the current timings in _playback.
+        /// </summary>
+        public bool Restart()
+        {
+            if (completed)
+            {
+                return false;
+            }
+
+            _playbackStartTime = DateTime.Now;
+
+            foreach (var key in _playback.Keys)
+            {
+                _commandIndex[key] = 0;
+            }
+
+            return true;
+        }
+    }
+}
