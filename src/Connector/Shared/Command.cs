@@ -109,12 +109,13 @@ namespace FunscriptIntegrationService.Connector.Shared
 
         /// <summary>
         /// Units per second between two commands in either order, using integer division: 10 and 90
-        /// at 0 and 400 ms give 80 × 1000 / 400 = 200. Equal Millis throws DivideByZeroException.
+        /// at 0 and 400 ms give 80 × 1000 / 400 = 200. Equal Millis give 0.
         /// </summary>
         public static int CalculateSpeed(Command cmd1, Command cmd2)
         {
             var range = Math.Abs(cmd1.Value - cmd2.Value);
             var time = Math.Abs(cmd1.Millis - cmd2.Millis);
+            if (time == 0) return 0;
             return range * 1000 / time;
         }
 

@@ -22,12 +22,15 @@ namespace FunscriptIntegrationService.Connector.Shared
         private Dictionary<CommandType, List<Command>> _playback;
         private Dictionary<CommandType, int> _commandIndex;
         private double _playbackSpeed;
-        private DateTime _playbackStartTime;
+        /// <summary>
+        /// Per axis, so that each axis loops at its own length.
+        /// </summary>
+        private Dictionary<CommandType, DateTime> _playbackStartTime;
         private bool _loop;
 
         public Script(Dictionary<CommandType, List<Command>> commands, double playbackSpeed)
         {
-            _playbackStartTime = DateTime.Now;
+            _playbackStartTime = new Dictionary<CommandType, DateTime>();
             // Both start as shallow copies sharing the caller's lists; the methods below clone any
             // command before changing it, so those lists stay untouched.
             _commands = new Dictionary<CommandType, List<Command>>(commands);
@@ -36,6 +39,7 @@ namespace FunscriptIntegrationService.Connector.Shared
             foreach (var key in commands.Keys)
             {
                 _commandIndex[key] = 0;
+                _playbackStartTime[key] = DateTime.Now;
             }
             _playbackSpeed = playbackSpeed;
             ProcessPlaybackCommands();
@@ -51,19 +55,24 @@ namespace FunscriptIntegrationService.Connector.Shared
             {
                 if (_commands.ContainsKey(type))
                 {
-                    List<Command> speedCommands = new List<Command>();
-                    foreach (var command in _commands[type])
-                    {
-                        var modCommand = command.Clone();
-                        // Only Millis is scaled, so at speed 2 a command at 3000 moves to 1500;
-                        // DeltaMillis is recomputed in GetNextCommand.
-                        modCommand.Millis = (int)((modCommand.Millis / _playbackSpeed));
-                        speedCommands.Add(modCommand);
-                    }
-
-                    _playback[type] = speedCommands;
+                    ProcessPlaybackCommands(type);
                 }
             }
+        }
+
+        private void ProcessPlaybackCommands(CommandType type)
+        {
+            List<Command> speedCommands = new List<Command>();
+            foreach (var command in _commands[type])
+            {
+                var modCommand = command.Clone();
+                // Only Millis is scaled, so at speed 2 a command at 3000 moves to 1500;
+                // DeltaMillis is recomputed in GetNextCommand.
+                modCommand.Millis = (int)((modCommand.Millis / _playbackSpeed));
+                speedCommands.Add(modCommand);
+            }
+
+            _playback[type] = speedCommands;
         }
 
         public void CmdSpeedUpdate(double speed)
@@ -77,7 +86,6 @@ namespace FunscriptIntegrationService.Connector.Shared
             // Only commands still ahead are retimed, by the speed ratio from now: going from 1 to
             // 2 at 1000 ms, a command at 3000 moves to 1000 + 2000 / 2 = 2000. Past commands keep
             // their times.
-            var millisFromStart = (int)DateTime.Now.Subtract(_playbackStartTime).TotalMilliseconds;
             var speedUpdate = speed / _playbackSpeed;
             _playbackSpeed = speed;
 
@@ -85,6 +93,7 @@ namespace FunscriptIntegrationService.Connector.Shared
 
             foreach (var key in _playback.Keys)
             {
+                var millisFromStart = (int)DateTime.Now.Subtract(_playbackStartTime[key]).TotalMilliseconds;
                 var commands = _playback[key];
                 var newCommands = new List<Command>();
 
@@ -112,7 +121,7 @@ namespace FunscriptIntegrationService.Connector.Shared
         {
             // The type must be a key of the commands given to the constructor, or the lookups
             // throw.
-            var millisFromStart = (int)DateTime.Now.Subtract(_playbackStartTime).TotalMilliseconds;
+            var millisFromStart = (int)DateTime.Now.Subtract(_playbackStartTime[type]).TotalMilliseconds;
             var index = 0;
 
             do
@@ -124,12 +133,14 @@ namespace FunscriptIntegrationService.Connector.Shared
                     if (_loop)
                     {
                         index = _commandIndex[type] = 0;
-                        // The last time is read before ProcessPlaybackCommands rebuilds _playback,
-                        // which rescales the original times unless speed is 1.0; the start moves
-                        // forward by that time so the next pass counts from the end of this one.
+                        // The last time is read before ProcessPlaybackCommands rebuilds this axis
+                        // from the original times at the current speed; the axis's start and the
+                        // time already read move forward by it, so the next pass counts from the
+                        // end of this one.
                         var lastIndexLong = _playback[type].Last().Millis;
-                        ProcessPlaybackCommands();
-                        _playbackStartTime = _playbackStartTime.AddMilliseconds(lastIndexLong);
+                        ProcessPlaybackCommands(type);
+                        _playbackStartTime[type] = _playbackStartTime[type].AddMilliseconds(lastIndexLong);
+                        millisFromStart -= lastIndexLong;
                     }
                     else
                     {
@@ -148,7 +159,7 @@ namespace FunscriptIntegrationService.Connector.Shared
             // DeltaMillis becomes the wait until the command is due: 1200 ms into playback, a
             // command at 1500 gets 300.
             command.DeltaMillis = command.Millis - millisFromStart;
-            command.Sent = _playbackStartTime.AddMilliseconds(millisFromStart);
+            command.Sent = _playbackStartTime[type].AddMilliseconds(millisFromStart);
             return true;
         }
 
@@ -198,10 +209,9 @@ namespace FunscriptIntegrationService.Connector.Shared
                 return false;
             }
 
-            _playbackStartTime = DateTime.Now;
-
             foreach (var key in _playback.Keys)
             {
+                _playbackStartTime[key] = DateTime.Now;
                 _commandIndex[key] = 0;
             }
 
