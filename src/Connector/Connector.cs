@@ -49,7 +49,15 @@ namespace FunscriptIntegrationService.Connector
         public async Task Connect()
         {
             await ConnectInternal();
+            ApplyDeviceLimits();
+        }
 
+        /// <summary>
+        /// Pushes the stored limits onto the current device; a connector whose device arrives after
+        /// ConnectInternal calls it then.
+        /// </summary>
+        protected void ApplyDeviceLimits()
+        {
             if (_device != null)
             {
                 foreach (var type in _deviceLimits.Keys)

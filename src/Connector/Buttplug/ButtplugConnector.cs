@@ -48,6 +48,7 @@ namespace FunscriptIntegrationService.Connector.Buttplug
         {
             ButtplugDevice device = new ButtplugDevice(Device);
             _device = device;
+            ApplyDeviceLimits();
             _device.Stop();
             OnStatusChange("Device Found [" + Device.Name + "]");
         }
