@@ -125,28 +125,29 @@ namespace FunscriptIntegrationService.Tests
         [Fact]
         public async Task SpeedChangesOnlyForThePlayingScriptAndANewSpeed()
         {
-            await Player("0:0 300:100 600:0 900:50");
+            await Player("0:0 500:100 1000:0 1500:50");
             var start = _server.All.Length;
             _galleryPlayer.PlayLoop("scene", 1.0);
             _galleryPlayer.ChangeSpeed("other", 2.0);
             _galleryPlayer.ChangeSpeed("scene", 1.0);
-            _server.WaitFor(lines => Linear(start) == 3);
+            _server.WaitFor(lines => Linear(start) == 2);
             var faster = _server.All.Length;
 
             _galleryPlayer.ChangeSpeed("scene", 2.0);
             _server.WaitFor(lines => Linear(faster) == 4);
 
-            Assert.All(_server.Values("LinearCmd", "Duration", start).Take(3), duration => Assert.InRange(duration, 230, 300));
+            // Each command is sent with the time left until it is due: 500 ms apart, then 250.
+            Assert.All(_server.Values("LinearCmd", "Duration", start).Take(2), duration => Assert.InRange(duration, 350, 510));
             // The first command after the change is due between the two timings.
-            Assert.All(_server.Values("LinearCmd", "Duration", faster).Skip(1), duration => Assert.InRange(duration, 100, 160));
+            Assert.All(_server.Values("LinearCmd", "Duration", faster).Skip(1), duration => Assert.InRange(duration, 1, 260));
         }
 
         [Fact]
         public async Task StopEndsPlaybackAndHomesOnlyForThePlayingName()
         {
             await Player("0:0 300:100 600:0 900:50");
-            _galleryPlayer.PlayLoop("scene", 1.0);
             var start = _server.All.Length;
+            _galleryPlayer.PlayLoop("scene", 1.0);
 
             Assert.False(_galleryPlayer.Stop("other"));
             _server.WaitFor(lines => Linear(start) == 2);

@@ -132,7 +132,9 @@ namespace FunscriptIntegrationService.Connector.Shared
                 {
                     if (_loop)
                     {
-                        index = _commandIndex[type] = 0;
+                        // The index stays one past the command returned, as for any other.
+                        index = 0;
+                        _commandIndex[type] = 1;
                         // The last time is read before ProcessPlaybackCommands rebuilds this axis
                         // from the original times at the current speed; the axis's start and the
                         // time already read move forward by it, so the next pass counts from the
