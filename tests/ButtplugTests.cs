@@ -48,9 +48,10 @@ namespace FunscriptIntegrationService.Tests
         /// <summary>Connects, loads scripts/scene.funscript with the given actions and returns the gallery player.</summary>
         private async Task<Connector.Connector> Player(string actions, Configuration configuration = null)
         {
-            var (connector, status) = await Connect(configuration ?? Configuration(_port));
+            configuration ??= Configuration(_port);
+            var (connector, status) = await Connect(configuration);
             status.WaitFor("Device Found [Sim Stroker]");
-            _galleryPlayer = new GalleryPlayer(new FunscriptPlayer(connector, configuration ?? Configuration(_port)));
+            _galleryPlayer = new GalleryPlayer(new FunscriptPlayer(connector, configuration));
             GalleryRepository.GetInstance().LoadScripts(System.IO.Path.Combine(Helpers.Folder(("scene.funscript", actions)), "scripts"));
             _server.WaitFor(lines => lines.Count(line => line.StartsWith("VibrateCmd")) == 1);
             return connector;
