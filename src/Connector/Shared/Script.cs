@@ -36,10 +36,11 @@ namespace FunscriptIntegrationService.Connector.Shared
             _commands = new Dictionary<CommandType, List<Command>>(commands);
             _playback = new Dictionary<CommandType, List<Command>>(commands);
             _commandIndex = new Dictionary<CommandType, int>();
+            var now = DateTime.Now;
             foreach (var key in commands.Keys)
             {
                 _commandIndex[key] = 0;
-                _playbackStartTime[key] = DateTime.Now;
+                _playbackStartTime[key] = now;
             }
             _playbackSpeed = playbackSpeed;
             ProcessPlaybackCommands();
@@ -211,9 +212,10 @@ namespace FunscriptIntegrationService.Connector.Shared
                 return false;
             }
 
+            var now = DateTime.Now;
             foreach (var key in _playback.Keys)
             {
-                _playbackStartTime[key] = DateTime.Now;
+                _playbackStartTime[key] = now;
                 _commandIndex[key] = 0;
             }
 
