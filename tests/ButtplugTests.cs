@@ -136,11 +136,18 @@ namespace FunscriptIntegrationService.Tests
 
             _galleryPlayer.ChangeSpeed("scene", 2.0);
             _server.WaitFor(lines => Linear(faster) == 4);
+            // Back to speed 1 while a pass built at speed 2 is half sent.
+            _server.WaitFor(lines => _server.Values("LinearCmd", "Position", faster).Skip(4).Contains(0));
+            var slower = _server.All.Length;
+            _galleryPlayer.ChangeSpeed("scene", 1.0);
+            _server.WaitFor(lines => Linear(slower) == 4);
 
             // Each command is sent with the time left until it is due: 500 ms apart, then 250.
             Assert.All(_server.Values("LinearCmd", "Duration", start).Take(2), duration => Assert.InRange(duration, 350, 510));
             // The first command after the change is due between the two timings.
-            Assert.All(_server.Values("LinearCmd", "Duration", faster).Skip(1), duration => Assert.InRange(duration, 1, 260));
+            Assert.All(_server.Values("LinearCmd", "Duration", faster).Skip(1).Take(3), duration => Assert.InRange(duration, 1, 260));
+            // The pass after the next wrap keeps the written timing.
+            Assert.All(_server.Values("LinearCmd", "Duration", slower).Skip(1), duration => Assert.InRange(duration, 350, 510));
         }
 
         [Fact]

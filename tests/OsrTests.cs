@@ -37,21 +37,30 @@ namespace FunscriptIntegrationService.Tests
         }
 
         [Fact]
-        public async Task PortThatDoesNotOpenIsTriedAgainEveryThreeSeconds()
+        public async Task PortThatDoesNotAnswerOrOpenIsClosedAndTriedAgainEveryThreeSeconds()
         {
             var folder = Helpers.Folder();
+            Directory.CreateDirectory(folder);
             var configuration = new Configuration { OSRConfiguration = new OSRConfiguration { COMPort = Path.Combine(folder, "osr") } };
             var connector = ConnectorFactory.GetInstance().GetConnector(ConnectionMethod.OSR);
             var status = new Lines();
             connector.StatusChange += (sender, message) => status.WriteLine(message);
             await connector.Initialize(configuration);
+            // A device that never answers: a pseudo-terminal that nobody reads.
+            var terminal = new Lines();
+            var silent = Helpers.Start("python3", "-c \"import os,pty,time; m,s=pty.openpty(); os.symlink(os.ttyname(s),'osr'); print(os.ttyname(s),flush=True); os.close(s); time.sleep(60)\"", folder, terminal);
+            terminal.WaitFor(lines => lines.Length == 1);
 
-            await connector.Connect();
+            await Task.Run(connector.Connect).WaitAsync(System.TimeSpan.FromSeconds(10));
+            var held = Directory.GetFiles("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget == terminal.All[0]);
+            silent.Kill();
+            status.WaitFor(lines => lines.Length == 4);
             using var osr = Helpers.OsrDevice(folder, new Lines());
             status.WaitFor("Device Found [OSR Stand-in]");
 
-            Assert.Equal("Connecting...", status.All[0]);
-            Assert.StartsWith("Error: ", status.All[1]);
+            Assert.Equal(0, held);
+            Assert.Equal(new[] { "Connecting...", $"Error: No answer from {folder}/osr", "Connecting..." }, status.All.Take(3));
+            Assert.StartsWith("Error: ", status.All[3]);
             Assert.Equal(new[] { "Connecting...", "Device Found [OSR Stand-in]" }, status.All.TakeLast(2));
             Assert.True(connector.IsReady);
         }
@@ -79,6 +88,10 @@ namespace FunscriptIntegrationService.Tests
             Assert.Equal(new[] { 300, 300, 303 }, resampled.Take(3).Select(command => command.Millis));
             Assert.Equal(897, resampled.Last().Millis);
             Assert.Equal(100, resampled.Single(command => command.Millis == 600).Value);
+            // The curve overshoots past an uneven peak, up to 136, and is held within 0 to 100.
+            var peak = new[] { (0, 0), (100, 90), (110, 100), (1000, 0) }.Select(point => Command.GetCommandMillis(CommandType.Linear, point.Item1, point.Item2)).ToList();
+            var limited = connector.ProcessCmds(new System.Collections.Generic.Dictionary<CommandType, System.Collections.Generic.List<Command>> { [CommandType.Linear] = peak });
+            Assert.Equal(100, limited[CommandType.Linear].Max(command => command.Value));
         }
     }
 }

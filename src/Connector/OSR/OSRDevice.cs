@@ -32,10 +32,12 @@ namespace FunscriptIntegrationService.Connector.OSR
         {
             // Sends device name request and waits for a response
             _devicePort.Write("d1\n");
-            // Polls every 100 ms and blocks the caller until any reply byte arrives; everything
-            // buffered is then returned as the name.
+            // Polls every 100 ms and blocks the caller until any reply byte arrives, for 3 s at
+            // most; everything buffered is then returned as the name.
+            int waited = 0;
             while (_devicePort.BytesToRead == 0)
             {
+                if ((waited += 100) > 3000) throw new TimeoutException("No answer from " + _devicePort.PortName);
                 Thread.Sleep(100);
             }
 

@@ -34,14 +34,15 @@ namespace FunscriptIntegrationService.Connector.Serial
         {
             OnStatusChange("Connecting...");
 
+            SerialPort serial = null;
             try
             {
                 // Try to open a OSR device connection
-                SerialPort serial = new SerialPort(_configuration.COMPort, 115200, Parity.None, 8, StopBits.One);
+                serial = new SerialPort(_configuration.COMPort, 115200, Parity.None, 8, StopBits.One);
                 serial.Open();
                 _device = new OSRDevice(serial);
-                // The device is stopped before its name is requested; GetName blocks until the
-                // device answers.
+                // The device is stopped before its name is requested; GetName waits up to 3 s for
+                // the device to answer.
                 _device.Stop();
 
                 OnStatusChange("Device Found [" + _device.GetName() + "]");
@@ -50,6 +51,8 @@ namespace FunscriptIntegrationService.Connector.Serial
             {
                 // Unable to open OSR/serial, update the status, wait before trying again
                 _device = null;
+                // A port that opened is closed again, so that the next attempt can open it.
+                serial?.Close();
                 OnStatusChange("Error: " + ex.Message);
                 // Connect is then called again without being awaited, so each failure leads to
                 // another attempt 3 s later.
@@ -147,9 +150,8 @@ namespace FunscriptIntegrationService.Connector.Serial
                         nextCmd.Millis, nextCmd.Value, 
                         s1, s2, 
                         j);
-                    // Negative overshoot is clamped to 0; a result above 255 makes Convert.ToByte
-                    // throw.
-                    processedCommands.Add(Command.GetCommandMillis(cmd0.Type, j, Convert.ToByte((int)Math.Max(result, 0))));
+                    // Overshoot is clamped to the 0 to 100 range of a command value.
+                    processedCommands.Add(Command.GetCommandMillis(cmd0.Type, j, Convert.ToByte((int)Math.Min(Math.Max(result, 0), 100))));
                 }
             }
             return processedCommands;
