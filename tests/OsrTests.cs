@@ -28,6 +28,7 @@ namespace FunscriptIntegrationService.Tests
             device.WaitFor(lines => lines.Any(line => line.StartsWith("L09999I")));
             program.StandardInput.WriteLine("quit");
             Assert.True(program.WaitForExit(10000));
+            osr.Kill();
 
             Assert.Equal(0, program.ExitCode);
             var usage = output.All.First(line => line.StartsWith("Commands:"));
@@ -57,6 +58,7 @@ namespace FunscriptIntegrationService.Tests
             status.WaitFor(lines => lines.Length == 4);
             using var osr = Helpers.OsrDevice(folder, new Lines());
             status.WaitFor("Device Found [OSR Stand-in]");
+            osr.Kill();
 
             Assert.Equal(0, held);
             Assert.Equal(new[] { "Connecting...", $"Error: No answer from {folder}/osr", "Connecting..." }, status.All.Take(3));
