@@ -5,11 +5,9 @@
  * device, and StatusChange relays text messages from subclasses. Initialize must come before
  * Connect, or no limits are applied.
  */
-using FunscriptIntegrationService.Connector.Buttplug;
-using FunscriptIntegrationService.Connector.Exceptions;
-using FunscriptIntegrationService.Connector.Serial;
 using FunscriptIntegrationService.Connector.Shared;
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace FunscriptIntegrationService.Connector
@@ -76,8 +74,7 @@ namespace FunscriptIntegrationService.Connector
         /// <summary>
         /// Returns the commands unchanged unless a subclass overrides it.
         /// </summary>
-        public virtual System.Collections.Generic.Dictionary<CommandType, System.Collections.Generic.List<Command>> ProcessCmds(
-            System.Collections.Generic.Dictionary<CommandType, System.Collections.Generic.List<Command>> commands)
+        public virtual Dictionary<CommandType, List<Command>> ProcessCmds(Dictionary<CommandType, List<Command>> commands)
         {
             return commands;
         }
@@ -114,6 +111,6 @@ namespace FunscriptIntegrationService.Connector
             }
         }
 
-        protected System.Collections.Generic.Dictionary<CommandType, CommandRangeLimit> _deviceLimits = new System.Collections.Generic.Dictionary<CommandType, CommandRangeLimit>();
+        protected Dictionary<CommandType, CommandRangeLimit> _deviceLimits = new Dictionary<CommandType, CommandRangeLimit>();
     }
 }

@@ -8,7 +8,6 @@ using Buttplug;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using FunscriptIntegrationService.Connector.Exceptions;
 using FunscriptIntegrationService.Connector.Shared;
 
 namespace FunscriptIntegrationService.Connector.Buttplug

@@ -4,7 +4,6 @@
  */
 using Buttplug;
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 
 namespace FunscriptIntegrationService.Connector.Buttplug

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.IO.Ports;
-using FunscriptIntegrationService.Connector.Serial;
 using FunscriptIntegrationService.Connector.Shared;
 using FunscriptIntegrationService.Connector.OSR;
 
@@ -65,7 +64,7 @@ namespace FunscriptIntegrationService.Connector.Serial
             Dictionary<CommandType, List<Command>> processedCommands = new Dictionary<CommandType, List<Command>>();
             // The result always holds an entry for every axis, including axes absent from the
             // input.
-            foreach (CommandType type in (CommandType[])Enum.GetValues(typeof(CommandType)))
+            foreach (CommandType type in Enum.GetValues(typeof(CommandType)))
             {
                 if(!commands.ContainsKey(type))
                 {
@@ -124,7 +123,7 @@ namespace FunscriptIntegrationService.Connector.Serial
 
                 // nextCmd is commands[i+1], the end of this segment; next1 and next2 follow it,
                 // wrapping past the end and moving forward by periods to stay in time order.
-                Command nextCmd = trailingCmds[(i) % trailingCmds.Count].Clone();
+                Command nextCmd = trailingCmds[i % trailingCmds.Count].Clone();
                 while (nextCmd.Millis < cmd0.Millis) nextCmd.Millis += lastCommand.Millis;
 
                 Command next1Cmd = trailingCmds[(i + 1) % trailingCmds.Count].Clone();
@@ -187,7 +186,7 @@ namespace FunscriptIntegrationService.Connector.Serial
         {
             if(index >= commands.Count)
             {
-                return Command.GetCommandMillis(prev0.Type, (int)Math.Round(prev1.Millis + Distance(prev0, prev1) * 2), (int)prev1.Value);
+                return Command.GetCommandMillis(prev0.Type, (int)Math.Round(prev1.Millis + Distance(prev0, prev1) * 2), prev1.Value);
             }
             return commands[index];
         }
@@ -196,7 +195,7 @@ namespace FunscriptIntegrationService.Connector.Serial
         {
             if (index < 0)
             {
-                return Command.GetCommandMillis(next0.Type, (int)Math.Round(next1.Millis - Distance(next1, next0) * 2), (int)next1.Value);
+                return Command.GetCommandMillis(next0.Type, (int)Math.Round(next1.Millis - Distance(next1, next0) * 2), next1.Value);
             }
             return commands[index];
         }

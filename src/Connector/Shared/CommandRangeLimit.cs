@@ -2,7 +2,6 @@
  * A lower and an upper bound that scale 0 to 100 command values into a narrower span.
  */
 using System;
-using System.Text.Json;
 
 namespace FunscriptIntegrationService.Connector.Shared
 {

@@ -69,7 +69,7 @@ namespace FunscriptIntegrationService.Connector.Shared
                 var modCommand = command.Clone();
                 // Only Millis is scaled, so at speed 2 a command at 3000 moves to 1500;
                 // DeltaMillis is recomputed in GetNextCommand.
-                modCommand.Millis = (int)((modCommand.Millis / _playbackSpeed));
+                modCommand.Millis = (int)(modCommand.Millis / _playbackSpeed);
                 speedCommands.Add(modCommand);
             }
 

@@ -4,7 +4,6 @@
  * PlayLoop look up the set, using game "default" when none is given, record it and send it once or
  * looping. ChangeSpeed and Stop compare the given name with the recorded one before they act.
  */
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using FunscriptIntegrationService.Connector.Exceptions;
