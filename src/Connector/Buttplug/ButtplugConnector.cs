@@ -43,13 +43,13 @@ namespace FunscriptIntegrationService.Connector.Buttplug
         /// Each added device replaces the current one, so with several devices the last one added
         /// is used; it is stopped on arrival.
         /// </summary>
-        private void AddDevice(ButtplugClientDevice Device)
+        private void AddDevice(ButtplugClientDevice clientDevice)
         {
-            ButtplugDevice device = new ButtplugDevice(Device);
+            ButtplugDevice device = new ButtplugDevice(clientDevice);
             _device = device;
             ApplyDeviceLimits();
             _device.Stop();
-            OnStatusChange("Device Found [" + Device.Name + "]");
+            OnStatusChange("Device Found [" + clientDevice.Name + "]");
         }
 
         private void Client_DeviceRemoved(object sender, DeviceRemovedEventArgs e)
@@ -59,15 +59,15 @@ namespace FunscriptIntegrationService.Connector.Buttplug
             ScanForDevices();
         }
 
-        private  void RemoveDevice(ButtplugClientDevice Device)
+        private void RemoveDevice(ButtplugClientDevice clientDevice)
         {
             // Devices are matched by name; with no current device or a different name, the state
             // is left alone.
-            if(_device?.GetName() != Device.Name)
+            if(_device?.GetName() != clientDevice.Name)
                 return;
             
             _device = null;
-            OnStatusChange("Remove Device " + Device?.Name);
+            OnStatusChange("Remove Device " + clientDevice.Name);
         }
 
         private async Task ScanForDevices()
@@ -155,13 +155,13 @@ namespace FunscriptIntegrationService.Connector.Buttplug
             if (!_configuration.InterpolateSlowMovement || cmds.Count == 0) return cmds;
 
             List<Command> processedCmds = new List<Command>();
-            byte lastvalue = _device.GetCurrentAxisValue(type);
+            byte lastValue = _device.GetCurrentAxisValue(type);
             int lastMillis = 0;
 
             foreach(Command cmd in cmds)
             {
-                int posDelta = Math.Abs(cmd.Value - lastvalue);
-                int posSign = cmd.Value > lastvalue ? 1 : -1;
+                int posDelta = Math.Abs(cmd.Value - lastValue);
+                int posSign = cmd.Value > lastValue ? 1 : -1;
 
                 // DeltaMillis 0 gives an infinite or NaN speed, and both compare false, so nothing
                 // is inserted.
@@ -169,14 +169,14 @@ namespace FunscriptIntegrationService.Connector.Buttplug
                 {
                     int interpolationMillis = _configuration.InterpolationTime;
                     int numInterpolants = cmd.DeltaMillis / interpolationMillis;
-                    double val_per_ms = ((double)posDelta) / numInterpolants;
+                    double valuePerStep = ((double)posDelta) / numInterpolants;
 
                     // Stops one interval short so that the original command supplies the last
                     // point; a move shorter than two intervals gets no extra points.
                     for (int i = 1; (interpolationMillis * i) <= (cmd.DeltaMillis - interpolationMillis); i++)
                     {
                         int newMillis = interpolationMillis * i;
-                        int newVal = lastvalue + (int)(val_per_ms * i * posSign);
+                        int newVal = lastValue + (int)(valuePerStep * i * posSign);
                         Command newCmd = Command.GetCommandMillis(type, newMillis, lastMillis, newVal);
                         processedCmds.Add(newCmd);
                     }
@@ -184,7 +184,7 @@ namespace FunscriptIntegrationService.Connector.Buttplug
 
                 processedCmds.Add(cmd);
                 lastMillis = cmd.Millis;
-                lastvalue = cmd.Value;
+                lastValue = cmd.Value;
             }
 
             return processedCmds;

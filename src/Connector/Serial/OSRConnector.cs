@@ -239,10 +239,10 @@ namespace FunscriptIntegrationService.Connector.Serial
             double h = x1 - x0;
             double t = x - x0;
             double tau = t / h;
-            double color1 = 1 - tau;
-            double i = color1 * color1 * (y0 * (1 + 2 * tau) + s0 * t);
-            double j = tau * tau * (y1 * (3 - 2 * tau) - h * s1 * color1);
-            return i + j;
+            double oneMinusTau = 1 - tau;
+            double fromStart = oneMinusTau * oneMinusTau * (y0 * (1 + 2 * tau) + s0 * t);
+            double fromEnd = tau * tau * (y1 * (3 - 2 * tau) - h * s1 * oneMinusTau);
+            return fromStart + fromEnd;
         }
     }
 }

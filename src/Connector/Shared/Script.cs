@@ -2,7 +2,7 @@
  * Plays one per-axis command set against the wall clock. _commands keeps the original times, while
  * _playback holds the times actually used after speed scaling and CmdSpeedUpdate rebasing. Each
  * axis polls GetNextCommand, which skips every command whose time has passed and returns the next
- * one due, wrapping when looping. The Peak methods read around the per-axis index that
+ * one due, wrapping when looping. The Peek methods read around the per-axis index that
  * GetNextCommand advances.
  */
 using System;
@@ -166,7 +166,7 @@ namespace FunscriptIntegrationService.Connector.Shared
             return true;
         }
 
-        public Command PeakNextCommand(CommandType type)
+        public Command PeekNextCommand(CommandType type)
         {
             // Expects the index to be inside the list; once an axis has run out, this throws.
             var index = _commandIndex[type];
@@ -177,21 +177,21 @@ namespace FunscriptIntegrationService.Connector.Shared
         /// GetNextCommand leaves the index one past the command it returned, so index - 1 is that
         /// command and index - 2 is the one before it.
         /// </summary>
-        public Command PeakCurrentCommand(CommandType type)
+        public Command PeekCurrentCommand(CommandType type)
         {
             var index = _commandIndex[type] - 1;
             if (index < 0) return null;
             return _playback[type][index];
         }
 
-        public Command PeakPreviousCommand(CommandType type)
+        public Command PeekPreviousCommand(CommandType type)
         {
             var index = _commandIndex[type] - 2;
             if (index < 0) return null;
             return _playback[type][index];
         }
 
-        public Command PeakLastCommand(CommandType type)
+        public Command PeekLastCommand(CommandType type)
         {
             return _playback[type].LastOrDefault();
         }

@@ -97,56 +97,56 @@ namespace FunscriptIntegrationService.Players.Gallery
                 }
 
                 CommandType type = CommandType.Linear;
-                string actionName = script.Name.ToLowerInvariant();
-                string scriptName = actionName;
+                string fileName = script.Name.ToLowerInvariant();
+                string scriptName = fileName;
 
                 // scene.roll.funscript gives Roll and base name scene; each subtracted length is
                 // the length of the matched suffix.
-                if (actionName.EndsWith(".roll.funscript"))
+                if (fileName.EndsWith(".roll.funscript"))
                 {
                     type = CommandType.Roll;
-                    scriptName = actionName.Substring(0, actionName.Length - 15);
+                    scriptName = fileName.Substring(0, fileName.Length - 15);
                 }
-                else if (actionName.EndsWith(".pitch.funscript"))
+                else if (fileName.EndsWith(".pitch.funscript"))
                 {
                     type = CommandType.Pitch;
-                    scriptName = actionName.Substring(0, actionName.Length - 16);
+                    scriptName = fileName.Substring(0, fileName.Length - 16);
                 }
-                else if (actionName.EndsWith(".sway.funscript"))
+                else if (fileName.EndsWith(".sway.funscript"))
                 {
                     type = CommandType.Sway;
-                    scriptName = actionName.Substring(0, actionName.Length - 15);
+                    scriptName = fileName.Substring(0, fileName.Length - 15);
                 }
-                else if (actionName.EndsWith(".surge.funscript"))
+                else if (fileName.EndsWith(".surge.funscript"))
                 {
                     type = CommandType.Surge;
-                    scriptName = actionName.Substring(0, actionName.Length - 16);
+                    scriptName = fileName.Substring(0, fileName.Length - 16);
                 }
-                else if (actionName.EndsWith(".twist.funscript"))
+                else if (fileName.EndsWith(".twist.funscript"))
                 {
                     type = CommandType.Twist;
-                    scriptName = actionName.Substring(0, actionName.Length - 16);
+                    scriptName = fileName.Substring(0, fileName.Length - 16);
                 }
-                else if (actionName.EndsWith(".suction.funscript"))
+                else if (fileName.EndsWith(".suction.funscript"))
                 {
                     type = CommandType.Suction;
-                    scriptName = actionName.Substring(0, actionName.Length - 18);
+                    scriptName = fileName.Substring(0, fileName.Length - 18);
                 }
-                else if (actionName.EndsWith(".valve.funscript"))
+                else if (fileName.EndsWith(".valve.funscript"))
                 {
                     type = CommandType.Valve;
-                    scriptName = actionName.Substring(0, actionName.Length - 16);
+                    scriptName = fileName.Substring(0, fileName.Length - 16);
                 }
-                else if (actionName.EndsWith(".vibrate.funscript"))
+                else if (fileName.EndsWith(".vibrate.funscript"))
                 {
                     type = CommandType.Vibrate;
-                    scriptName = actionName.Substring(0, actionName.Length - 18);
+                    scriptName = fileName.Substring(0, fileName.Length - 18);
                 }
                 else
                 {
                     // Files without a known axis suffix drive the Linear axis and are named by the
                     // file name without its extension.
-                    scriptName = actionName.Replace(script.Extension, "");
+                    scriptName = fileName.Replace(script.Extension, "");
                 }
 
                 List<Command> commands = new List<Command>();

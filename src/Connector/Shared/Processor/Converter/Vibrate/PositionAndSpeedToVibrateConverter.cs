@@ -20,9 +20,9 @@ namespace FunscriptIntegrationService.Connector.Shared.Processor.Converter.Vibra
                 // Integer halving: a move from 20 to 80 gives 30, and a speed of 250 gives 2
                 // below, so 60 is sent; the first command is compared with itself, so its position
                 // delta of 0 always yields 0.
-                int PositionToVibrateRatio = Math.Abs(command.Value - lastCmd.Value) / 2;
-                int SpeedToVibrateRatio = Command.CalculateSpeed(command, lastCmd) / 100;
-                Command vibrateCommand = Command.GetCommand(CommandType.Vibrate, (uint)command.Millis, Convert.ToByte(Math.Min(100, PositionToVibrateRatio * SpeedToVibrateRatio)));
+                int positionToVibrateRatio = Math.Abs(command.Value - lastCmd.Value) / 2;
+                int speedToVibrateRatio = Command.CalculateSpeed(command, lastCmd) / 100;
+                Command vibrateCommand = Command.GetCommand(CommandType.Vibrate, (uint)command.Millis, Convert.ToByte(Math.Min(100, positionToVibrateRatio * speedToVibrateRatio)));
                 vibrateCommands.Add(vibrateCommand);
                 lastCmd = command;
             }

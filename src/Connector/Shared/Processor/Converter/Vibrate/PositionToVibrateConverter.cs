@@ -12,13 +12,13 @@ namespace FunscriptIntegrationService.Connector.Shared.Processor.Converter.Vibra
         {
             List<Command> linearCommands = commands[CommandType.Linear];
             List<Command> vibrateCommands = new List<Command>();
-            foreach (Command linaerCommand in linearCommands)
+            foreach (Command linearCommand in linearCommands)
             {
                 // inverting the position value to vibration
-                int invertedPosition = 100 - linaerCommand.Value;
+                int invertedPosition = 100 - linearCommand.Value;
                 // Position 30 becomes 70; a position above 100 goes negative, and Convert.ToByte
                 // then throws OverflowException.
-                Command vibrateCommand = Command.GetCommand(CommandType.Vibrate, (uint)linaerCommand.Millis, System.Convert.ToByte(invertedPosition));
+                Command vibrateCommand = Command.GetCommand(CommandType.Vibrate, (uint)linearCommand.Millis, System.Convert.ToByte(invertedPosition));
                 vibrateCommands.Add(vibrateCommand);
             }
 

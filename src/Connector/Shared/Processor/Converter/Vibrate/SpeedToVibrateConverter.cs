@@ -18,14 +18,14 @@ namespace FunscriptIntegrationService.Connector.Shared.Processor.Converter.Vibra
             Command lastCmd = linearCommands[0];
 
             // calculating the speed between two command positions
-            foreach (Command linaerCommand in linearCommands)
+            foreach (Command linearCommand in linearCommands)
             {
-                int SpeedToVibrateRatio = Command.CalculateSpeed(linaerCommand, lastCmd);
+                int speed = Command.CalculateSpeed(linearCommand, lastCmd);
                 // Integer halving: a speed of 150 gives 75, and any speed from 200 up is capped at
                 // 100, which keeps the value below the 255 limit of Convert.ToByte.
-                Command vibrateCommand = Command.GetCommand(CommandType.Vibrate, (uint)linaerCommand.Millis, Convert.ToByte(Math.Min(100, SpeedToVibrateRatio / 2)));
+                Command vibrateCommand = Command.GetCommand(CommandType.Vibrate, (uint)linearCommand.Millis, Convert.ToByte(Math.Min(100, speed / 2)));
                 vibrateCommands.Add(vibrateCommand);
-                lastCmd = linaerCommand;
+                lastCmd = linearCommand;
             }
             commands[CommandType.Vibrate] = vibrateCommands;
             return commands;
