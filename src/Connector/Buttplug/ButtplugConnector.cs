@@ -45,8 +45,7 @@ namespace FunscriptIntegrationService.Connector.Buttplug
         /// </summary>
         private void AddDevice(ButtplugClientDevice clientDevice)
         {
-            ButtplugDevice device = new ButtplugDevice(clientDevice);
-            _device = device;
+            _device = new ButtplugDevice(clientDevice);
             ApplyDeviceLimits();
             _device.Stop();
             OnStatusChange("Device Found [" + clientDevice.Name + "]");

@@ -150,7 +150,7 @@ namespace FunscriptIntegrationService.Connector.Serial
                         s1, s2, 
                         j);
                     // Overshoot is clamped to the 0 to 100 range of a command value.
-                    processedCommands.Add(Command.GetCommandMillis(cmd0.Type, j, Convert.ToByte((int)Math.Min(Math.Max(result, 0), 100))));
+                    processedCommands.Add(Command.GetCommandMillis(cmd0.Type, j, (int)Math.Min(Math.Max(result, 0), 100)));
                 }
             }
             return processedCommands;
@@ -161,19 +161,18 @@ namespace FunscriptIntegrationService.Connector.Serial
         /// </summary>
         private int LoopIndex(int index, int count)
         {
-            int position = index;
-            if(position < 0)
+            if(index < 0)
             {
                 do
                 {
-                    position += count;
-                } while (position < 0);
+                    index += count;
+                } while (index < 0);
 
-                return position;
+                return index;
             }
             else
             {
-                return position % count;
+                return index % count;
             }
         }
 

@@ -27,8 +27,8 @@ namespace FunscriptIntegrationService.Connector.Shared
         public async Task ReturnToHome()
         {
             // Linear and Vibrate go to 0 and the other axes go to 50, each over 500 ms.
-            SendCommand(Command.GetCommandMillis(CommandType.Linear, 500, 00));
-            SendCommand(Command.GetCommandMillis(CommandType.Vibrate, 500, 00));
+            SendCommand(Command.GetCommandMillis(CommandType.Linear, 500, 0));
+            SendCommand(Command.GetCommandMillis(CommandType.Vibrate, 500, 0));
             SendCommand(Command.GetCommandMillis(CommandType.Pitch, 500, 50));
             SendCommand(Command.GetCommandMillis(CommandType.Roll, 500, 50));
             SendCommand(Command.GetCommandMillis(CommandType.Suction, 500, 50));

@@ -123,7 +123,7 @@ namespace FunscriptIntegrationService.Connector.Shared
             // The type must be a key of the commands given to the constructor, or the lookups
             // throw.
             var millisFromStart = (int)DateTime.Now.Subtract(_playbackStartTime[type]).TotalMilliseconds;
-            var index = 0;
+            int index;
 
             do
             {
