@@ -26,7 +26,7 @@ namespace FunscriptIntegrationService.Tests
             Assert.Null(repository.Get("nogame", "other"));
             Assert.Equal(new[] { CommandType.Linear, CommandType.Pitch, CommandType.Roll, CommandType.Twist, CommandType.Surge, CommandType.Sway }, scene.Keys);
             var linear = scene[CommandType.Linear].Single();
-            Assert.Equal((500, 500, 90), (linear.Millis, linear.DeltaMillis, (int)linear.Value));
+            Assert.Equal((500, 500, 90), (linear.Millis, linear.DeltaMillis, linear.Value));
             Assert.Equal(40, scene[CommandType.Pitch].Single().Value);
             Assert.Equal(50, scene[CommandType.Roll].Single().Value);
         }

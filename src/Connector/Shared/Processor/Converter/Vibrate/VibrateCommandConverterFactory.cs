@@ -2,7 +2,6 @@
  * Picks the vibrate converter for a configured conversion method, handing out a fresh converter on
  * every call from one shared factory instance.
  */
-using System;
 
 namespace FunscriptIntegrationService.Connector.Shared.Processor.Converter.Vibrate
 {
